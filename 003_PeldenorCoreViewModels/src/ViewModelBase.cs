@@ -243,7 +243,7 @@ namespace Peldenor.Core.ViewModels
         /// <summary>
         /// Runs once; later calls do nothing.
         /// </summary>
-        public virtual void Close(bool? result)
+        public virtual void Close(bool? result = null)
         {
             if (!IsClosed)
             {

@@ -1,0 +1,8 @@
+namespace CTE.Models
+{
+  public enum TimeMonitorState
+  {
+    Stopped,
+    Started
+  }
+}
