@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using Peldenor.Core.ViewModels;
+using Peldenor.Core.Views.Wpf;
 using CTE.Models;
 
 namespace CTE.Views
