@@ -149,6 +149,7 @@ namespace CTE
 					InitHiddenWindow();
 					
 					// Get user and init database.
+					AppDomain.CurrentDomain.SetData("DataDirectory", DatabaseFolder);
 					_user = _userService.GetCurrent();
 					using (var context = new CteDbContext())
 					{
