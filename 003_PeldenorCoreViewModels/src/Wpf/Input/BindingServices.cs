@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
@@ -17,13 +17,7 @@ namespace Peldenor.Core.ViewModels.Wpf.Input
         /// </summary>
         public static bool PushCurrentControlValuesToSource()
         {
-            bool pushed = false;
-            foreach (BindingExpressionBase expression in GetFocusedBindingExpressions())
-            {
-                expression.UpdateSource();
-                pushed = true;
-            }
-            return pushed;
+            return ForEachFocusedBinding(expression => expression.UpdateSource());
         }
 
         /// <summary>
@@ -32,18 +26,15 @@ namespace Peldenor.Core.ViewModels.Wpf.Input
         /// </summary>
         public static bool PushSourceValuesToCurrentControl()
         {
-            bool pushed = false;
-            foreach (BindingExpressionBase expression in GetFocusedBindingExpressions())
-            {
-                expression.UpdateTarget();
-                pushed = true;
-            }
-            return pushed;
+            return ForEachFocusedBinding(expression => expression.UpdateTarget());
         }
 
-        private static IEnumerable<BindingExpressionBase> GetFocusedBindingExpressions()
+        /// <summary>
+        /// Runs the action on each binding of the focused control; false when there is none.
+        /// </summary>
+        private static bool ForEachFocusedBinding(Action<BindingExpressionBase> action)
         {
-            var expressions = new List<BindingExpressionBase>();
+            bool found = false;
             var element = Keyboard.FocusedElement as DependencyObject;
             if (element != null)
             {
@@ -52,10 +43,13 @@ namespace Peldenor.Core.ViewModels.Wpf.Input
                 {
                     BindingExpressionBase expression = BindingOperations.GetBindingExpressionBase(element, values.Current.Property);
                     if (expression != null)
-                        expressions.Add(expression);
+                    {
+                        action(expression);
+                        found = true;
+                    }
                 }
             }
-            return expressions;
+            return found;
         }
     }
 }
