@@ -29,7 +29,8 @@ namespace CTM.Tests
         [Fact]
         public void Tracer_WritesTimeStampedLinesAtOrAboveTheSwitchLevel()
         {
-            string file = Path.GetTempFileName();
+            string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string file = Path.Combine(root, "Logs", "CTM.log");
             try
             {
                 Tracer.Open(file, false, new TraceSwitch("Test", "Test", "Info"));
@@ -47,7 +48,8 @@ namespace CTM.Tests
             finally
             {
                 Tracer.Close();
-                File.Delete(file);
+                if (Directory.Exists(root))
+                    Directory.Delete(root, true);
             }
         }
 

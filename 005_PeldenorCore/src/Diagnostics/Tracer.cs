@@ -21,13 +21,14 @@ namespace Peldenor.Core.Diagnostics
         }
 
         /// <summary>
-        /// Opens the file, creating it when missing; append false starts it empty.
+        /// Opens the file, creating it and its folder when missing; append false starts it empty.
         /// </summary>
         public static void Open(string file, bool append, TraceSwitch traceSwitch)
         {
             lock (_locker)
             {
                 Close();
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
                 _writer = new StreamWriter(file, append) { AutoFlush = true };
                 _switch = traceSwitch;
             }
