@@ -165,7 +165,7 @@ namespace Peldenor.Core.ViewModels
 
         /// <summary>
         /// A child reuses its parent's collection, so its CloseCommand binding lands in the root's
-        /// bindings.
+        /// bindings until the child is disposed.
         /// </summary>
         private readonly CommandBindingCollection _commandBindings;
 
@@ -401,10 +401,6 @@ namespace Peldenor.Core.ViewModels
                         catch (Exception e)
                         {
                             exception = e;
-                            // Released here on failure; the finally block checks exception so it
-                            // does not release them twice.
-                            _asyncOperationCount--;
-                            _runAsyncEvent.Set();
 
                             // Not handled: rethrown through Dispatch, on the UI thread when one is
                             // available.
@@ -414,12 +410,6 @@ namespace Peldenor.Core.ViewModels
                     }
                     finally
                     {
-                        if (exception == null)
-                        {
-                            _asyncOperationCount--;
-                            _runAsyncEvent.Set();
-                        }
-
                         try
                         {
                             RemoveStatus(status);
@@ -454,6 +444,10 @@ namespace Peldenor.Core.ViewModels
                         }
                         finally
                         {
+                            // Released last, so Dispose returns only once the worker no longer
+                            // uses the model.
+                            Interlocked.Decrement(ref _asyncOperationCount);
+                            _runAsyncEvent.Set();
                             result.IsCompleted = true;
                             result.WaitHandle.Set();
                         }
@@ -468,7 +462,7 @@ namespace Peldenor.Core.ViewModels
                 {
                     // Counted before the start so Dispose waits for this operation even if it has
                     // not taken the event yet.
-                    _asyncOperationCount++;
+                    Interlocked.Increment(ref _asyncOperationCount);
                     thread.Start();
                 }
             }
@@ -525,10 +519,13 @@ namespace Peldenor.Core.ViewModels
                     // keeps B; removing B shows A.
                     if (readyState == status.State && (statusText ?? string.Empty) == (status.Text ?? string.Empty))
                     {
-                        if (_statusList.Count > 0)
-                            propertyStatus = _statusList[_statusList.Count - 1];
-                        else
-                            propertyStatus = AppStatusInfo.Default;
+                        lock (_statusList)
+                        {
+                            if (_statusList.Count > 0)
+                                propertyStatus = _statusList[_statusList.Count - 1];
+                            else
+                                propertyStatus = AppStatusInfo.Default;
+                        }
                     }
                 }
 
@@ -598,18 +595,33 @@ namespace Peldenor.Core.ViewModels
                 _isDisposing = true;
                 try
                 {
+                    // On the UI thread the wait is cut into short steps that run what the
+                    // operations dispatch to it meanwhile; else one calling Dispatch never ends.
+                    bool isUiThread = _dispatcher != null && _dispatcher.Thread == Thread.CurrentThread && !_dispatcher.HasShutdownStarted;
                     while (_asyncOperationCount != 0)
                     {
+                        bool isTaken = false;
                         try
                         {
                             // Takes the event and releases it again at once, so queued operations
                             // can still run; the loop then rechecks the count.
-                            _runAsyncEvent.WaitOne();
+                            isTaken = _runAsyncEvent.WaitOne(isUiThread ? 50 : Timeout.Infinite);
+                            if (!isTaken)
+                                _dispatcher.Invoke(delegate { }, DispatcherPriority.Background);
                         }
                         finally
                         {
-                            _runAsyncEvent.Set();
+                            if (isTaken)
+                                _runAsyncEvent.Set();
                         }
+                    }
+
+                    // A child's close binding leaves the root's shared collection, so the root keeps
+                    // no closed child alive.
+                    if (_parent != null)
+                    {
+                        foreach (CommandBinding binding in CommandBindings.Cast<CommandBinding>().Where(b => b.Command == CloseCommand).ToArray())
+                            CommandBindings.Remove(binding);
                     }
 
                     base.Dispose(disposing);
