@@ -436,8 +436,9 @@ namespace Peldenor.Core.Views.Wpf
                 MessageBoxImage image = MessageBoxImage.None;
                 MessageBoxButton button = MessageBoxButton.OK;
 
-                // Figure out the message box arguments.
-                if (!string.IsNullOrEmpty(e.Caption))
+                // Figure out the message box arguments. A message's own caption is shown as it is;
+                // the icon and buttons follow the severity either way.
+                if (!string.IsNullOrEmpty(e.Caption) && e.Severity == MessageType.Default)
                     caption = e.Caption;
                 else
                 {
@@ -477,7 +478,7 @@ namespace Peldenor.Core.Views.Wpf
                                 // catch below reports it as an error dialog.
                                 throw new InvalidEnumArgumentException("e.Severity", (int) e.Severity, typeof (MessageType));
                         }
-                        caption = string.IsNullOrEmpty(caption)
+                        caption = !string.IsNullOrEmpty(e.Caption) ? e.Caption : string.IsNullOrEmpty(caption)
                             ? severity
                             : string.Format(System.Globalization.CultureInfo.CurrentCulture,
                                 Resources.MessageDialogDefaultCaptionFormat, severity, caption);

@@ -311,6 +311,8 @@ namespace Peldenor.Core.Views.Wpf
         {
             try
             {
+                // Raises Closing first, so its subscribers may cancel.
+                base.OnClosing(e);
                 if (!e.Cancel)
                 {
                     if (!_isHandlingWindowClosing)

@@ -64,6 +64,7 @@ namespace Peldenor.Core.Views.Wpf.Controls
             {
                 TabControlExt self = (TabControlExt)sender;
 
+                self.Items.Clear();
                 self.BuildTabItems();
             }
             catch (Exception ex)
@@ -156,15 +157,18 @@ namespace Peldenor.Core.Views.Wpf.Controls
                             RemoveTabItem(item);
                         break;
                     case NotifyCollectionChangedAction.Reset:
-                        // A Reset normally carries no NewItems, so after a reset the tabs can stay
-                        // empty until the next attach.
+                        // A Reset carries no NewItems, so the tabs are rebuilt from the source.
                         this.Items.Clear();
-                        if (e.NewItems != null)
-                            foreach (var item in e.NewItems)
-                                AddTabItem(item);
+                        BuildTabItems();
                         break;
-                    // Replace and Move are ignored, so the tab order follows only adds and
-                    // removes.
+                    case NotifyCollectionChangedAction.Replace:
+                        foreach (var item in e.OldItems)
+                            RemoveTabItem(item);
+                        foreach (var item in e.NewItems)
+                            AddTabItem(item);
+                        break;
+                    // Move is ignored, and a new tab is appended, so the tab order follows only
+                    // adds, removes and replaces.
                     default:
                         break;
                 }

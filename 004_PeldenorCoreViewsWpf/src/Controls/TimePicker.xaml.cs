@@ -115,7 +115,7 @@ namespace Peldenor.Core.Views.Wpf.Controls
                     else if (hh >= 100)
                     {
                         string minutes;
-                        if (hh < 1000)
+                        if (hours.Length < 4)
                         {
                             minutes = hours.Substring(1);
                             hours = hours.Substring(0, 1);
@@ -145,11 +145,11 @@ namespace Peldenor.Core.Views.Wpf.Controls
             {
                 if (pm)
                 {
-                    // PM adds 12 only below noon; AM or no marker turns 12 into 0, so "12" without
-                    // a marker means midnight.
+                    // PM adds 12 only below noon; AM or no marker turns 12 into 0 where the short
+                    // time pattern is 12-hour, so "12" without a marker means midnight there.
                     if (hh < 12) hh += 12;
                 }
-                else if (hh == 12) hh = 0;
+                else if (hh == 12 && !CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern.Contains("H")) hh = 0;
 
                 // Hour 24 gives a span of one whole day, which FormatValue then shows as midnight.
                 TimeSpan span = new TimeSpan(hh, mm, 0);

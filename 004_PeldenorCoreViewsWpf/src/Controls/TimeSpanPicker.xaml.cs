@@ -83,9 +83,10 @@ namespace Peldenor.Core.Views.Wpf.Controls
                 // Sanitize
                 text = text.ReplaceAll(string.Empty, StringComparison.CurrentCultureIgnoreCase, " ", "h");
 
-                double hourValue;
+                // Read as a decimal with the point as decimal separator, whatever the culture's own.
+                decimal hourValue;
 
-                if (double.TryParse(text, out hourValue))
+                if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out hourValue))
                 {
                     // In this branch value holds the hours and hours holds the minutes, matching
                     // the order given to the TimeSpan constructor.
