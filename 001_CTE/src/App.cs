@@ -486,6 +486,8 @@ namespace CTE
 			_exitItem.Available = false;
 			_showWindowItem.Enabled = !_isPromptingForAdminUser;
 			_pauseItem.Available = !_user.IsAdmin && IsMarkingTime;
+			// A separator hidden at the last opening is offered again; the loop below decides anew.
+			_adminItemsSeparator.Available = true;
 			// Nothing to show, for example a non-admin during an admin prompt with marking
 			// stopped, so the menu is not opened empty.
 			var items = _notifyIcon.ContextMenuStrip.Items.Cast<Forms.ToolStripItem>().Where(i => i.Available).ToList();
