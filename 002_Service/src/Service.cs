@@ -233,8 +233,9 @@ namespace Service {
 
         private void StopWatchingProcesses(int sessionId) {
             lock (_processInfos) {
-                // Logoff also prunes entries from any session whose process has already exited.
-                foreach (ProcessInfo info in _processInfos.Where(i => HasProcessExited(i.Process) || (i.SessionId == sessionId)).ToArray()) {
+                // Logoff also prunes entries from any session whose process has already exited,
+                // unless they wait for a delayed restart.
+                foreach (ProcessInfo info in _processInfos.Where(i => (HasProcessExited(i.Process) && !i.NeedDelayedRestart) || (i.SessionId == sessionId)).ToArray()) {
                     StopWatching(info);
                 }
             }
