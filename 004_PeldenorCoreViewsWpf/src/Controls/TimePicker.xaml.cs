@@ -108,11 +108,12 @@ namespace Peldenor.Core.Views.Wpf.Controls
             {
                 if (parts.Length == 1)
                 {
-                    if (hh <= 24)
+                    // Three or more digits are hhmm, also with leading zeros, so "0015" is 00:15.
+                    if (hh <= 24 && hours.Length < 3)
                     {
                         valid = true;
                     }
-                    else if (hh >= 100)
+                    else if (hh >= 100 || hours[0] == '0')
                     {
                         string minutes;
                         if (hours.Length < 4)
