@@ -9,7 +9,7 @@ using Peldenor.Core.Diagnostics;
 namespace CTE.Models
 {
   [Export(typeof(UserService))]
-  public class UserService : DomainServiceBase<User>
+  public class UserService : DomainServiceBase<UserService>
   {
     /// <summary>
     /// The name must start with a letter and be 1 to 25 characters long. It must end with a letter,
@@ -18,9 +18,6 @@ namespace CTE.Models
     private static readonly Regex _validUserNameRegEx = new Regex(@"^(?=[a-zA-Z])[-\w.]{0,23}([a-zA-Z\d]|(?<![-.])_)$");
     private static readonly bool _isTestingNonAdmin = false;
     private readonly object _operationLocker = new object();
-
-    [Import]
-    private ITimeService _timeService;
 
     private string _overrideUserName;
 
@@ -53,25 +50,19 @@ namespace CTE.Models
 
     public User Get(string name)
     {
-      User user;
       lock (_operationLocker)
       {
-        user = Repository.Query<User>().FirstOrDefault(u => u.Name.Equals(name, StringComparison.CurrentCultureIgnoreCase));
+        return Repository.Query<User>().FirstOrDefault(u => u.Name.Equals(name, StringComparison.CurrentCultureIgnoreCase));
       }
-
-      return user;
     }
 
     public TimeRange GetEffectiveTimeRange(User user, bool isTimerRunning = true)
     {
-      TimeRange effectiveTimeRange;
-
       lock (_operationLocker)
       {
         if (user.IsNew)
         {
-          effectiveTimeRange = TimeRange.Unlimited;
-          return effectiveTimeRange;
+          return TimeRange.Unlimited;
         }
 
         DateTime now = TimeService.Now;
@@ -100,8 +91,7 @@ namespace CTE.Models
         // No window covers the current moment, so the user gets no time at all.
         if (currentTimeRanges.Count() == 0)
         {
-          effectiveTimeRange = TimeRange.Empty;
-          return effectiveTimeRange;
+          return TimeRange.Empty;
         }
 
         TimeSpan minimumRemaining = TimeSpan.MaxValue;
@@ -127,13 +117,13 @@ namespace CTE.Models
           {
             fullyAllowedWorkingTime = nextRelevantWindow.StartTime;
           }
-          TimeSpan temp = fullyAllowedWorkingTime - now;
+          TimeSpan timeToFullyAllowedEnd = fullyAllowedWorkingTime - now;
 
           // The allowance outlasts the clock, so the limit is the window's end; the code then
           // chains into the windows that follow right after it.
-          if (remaining >= temp)
+          if (remaining >= timeToFullyAllowedEnd)
           {
-            remaining = temp;
+            remaining = timeToFullyAllowedEnd;
 
             TimeRange previousSibling = currentTimeRanges.
               OrderByDescending(r => r.StartTime).
@@ -147,8 +137,7 @@ namespace CTE.Models
             TimeRange futureAdjacentRange = currentRange;
             do
             {
-              IOrderedEnumerable<TimeRange> orderedFuterRelevantWindows = futureRelevantWindows;
-              futureAdjacentRange = orderedFuterRelevantWindows.
+              futureAdjacentRange = futureRelevantWindows.
                 Where(r => r.StartTime <= fullyAllowedWorkingTime && r.EndTime > fullyAllowedWorkingTime).
                 OrderBy(r => r.StartTime).
                 FirstOrDefault();
@@ -175,13 +164,11 @@ namespace CTE.Models
 
         // The result starts at the latest current window's start and ends at now plus the
         // remaining time.
-        effectiveTimeRange = new TimeRange(
+        return new TimeRange(
           currentTimeRanges.Last().StartTime,
           now + minimumRemaining,
           minimumRemaining);
       }
-
-      return effectiveTimeRange;
     }
 
     private TimeSpan GetUsedTime(User user, TimeRange range, bool isTimerRunning)
@@ -201,7 +188,7 @@ namespace CTE.Models
       {
         // While the timer runs, the time since the newest mark end is added, since that mark has
         // not been updated yet.
-        usedTimeMarksTime += _timeService.Now - relevantTimeMarks.Max(m => m.EndTime);
+        usedTimeMarksTime += TimeService.Now - relevantTimeMarks.Max(m => m.EndTime);
       }
 
       return usedTimeMarksTime;
