@@ -336,7 +336,7 @@ namespace CTE
 				{
 					_guardianProcess.Dispose();
 				}
-				_guardianProcess = process ?? Process.Start(_guardianFile, "-r");
+				_guardianProcess = Process.Start(_guardianFile, "-r");
 			}
 			_guardianProcess.EnableRaisingEvents = true;
 			_guardianProcess.Exited += _guardianProcess_Exited;
@@ -715,7 +715,7 @@ namespace CTE
 		private void AutoLogoff()
 		{
 			// Check if auto logoff is needed.
-			bool restart = false;
+			bool needsLogoff = false;
 
 			// If all time limits are over, prepare for logoff.
 			if (_userService.GetEffectiveTimeRange(_user, IsMarkingTime).AllowedTime == TimeSpan.Zero)
@@ -730,15 +730,14 @@ namespace CTE
 				{
 					// Do checks again when logoff failed.
 					_timeMonitor.Interval = TimeSpan.FromMinutes(1); // Might have failed for some reason. In any case, restart monitoring.
-					restart = true;
+					needsLogoff = true;
 				}
 			}
 
 			// Auto logoff.
-			if (restart)
+			if (needsLogoff)
 			{
-				SystemManager convenient = new SystemManager();
-				convenient.LogOff(_logoffState == LogoffState.ActiveForcing);
+				new SystemManager().LogOff(_logoffState == LogoffState.ActiveForcing);
 				if (_logoffState == LogoffState.ActiveForcing)
 				{
 					_logoffState = LogoffState.ActiveForced;
@@ -934,7 +933,7 @@ namespace CTE
 						{
 							// Runs after the main window's own Closed handler, which sees
 							// OverrideUserName still set and skips the tip logic.
-							_mainWindow.Closed += (s3, e3) =>
+							_mainWindow.Closed += (sender, e) =>
 							{
 								// Switch back to the current user and resume time marking.
 								_userService.OverrideUserName = null;
@@ -1013,7 +1012,7 @@ namespace CTE
 				}
 			}
 
-			// Impersination must have been successful, and now user must be valid admin also with, or after, impersonation.
+			// Impersonation must have been successful, and now user must be valid admin also with, or after, impersonation.
 			if (success)
 			{
 				// Checked again after impersonation. Success needs a non-null admin user at this
@@ -1035,17 +1034,17 @@ namespace CTE
 
 				_mainWindow = new MainWindow();
 				_mainWindow.DataContext = viewModel;
-				_mainWindow.Activated += (s1, e1) =>
+				_mainWindow.Activated += (sender, e) =>
 				{
 					// Activating the main window forwards focus to its first owned window, such as
 					// an open dialog.
-					var owned = ((Window)s1).OwnedWindows.Cast<Window>().FirstOrDefault();
+					var owned = ((Window)sender).OwnedWindows.Cast<Window>().FirstOrDefault();
 					if(owned != null)
 					{
 						owned.Activate();
 					}
 				};
-				_mainWindow.Closed += (s2, e2) =>
+				_mainWindow.Closed += (sender, e) =>
 				{
 					_mainWindow = null;
 					if(_userService.OverrideUserName == null)
@@ -1087,7 +1086,7 @@ namespace CTE
 				}
 				else
 				{
-					view.Closed += (mwSender, mwE) =>
+					view.Closed += (sender, e) =>
 					{
 						_donateWindow = null;
 					};
