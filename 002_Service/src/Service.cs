@@ -19,8 +19,7 @@ namespace Service {
         private static readonly TimeSpan _restartCheckTimerInterval = TimeSpan.FromSeconds(30);
         private static readonly TimeSpan _minDelayedRestartTime = TimeSpan.FromSeconds(1);
         /// <summary>
-        /// Matches the literal 2 used in RestartProcess: this many fast exits in a row switch to
-        /// delayed restarts.
+        /// This many fast exits in a row switch to delayed restarts.
         /// </summary>
         private const int _maxExitFastCount = 2;
 
@@ -37,7 +36,7 @@ namespace Service {
                 : base() {
             InitializeComponent();
             // The programs are expected next to the service executable.
-            _folder = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location));
+            _folder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             _restartCheckTimer = new Timer(HandleRestartCheck, null, Timeout.Infinite, Timeout.Infinite);
         }
 
@@ -296,8 +295,7 @@ namespace Service {
                     // Delayed entries are retried once more than _minDelayedRestartTime has passed
                     // since their last attempt. A StartTryTime in the future, after a clock
                     // change, also qualifies, so an entry cannot stay stuck.
-                    Func<ProcessInfo, bool> predicate = i => (i.StartTryTime > now) || ((now - i.StartTryTime) > _minDelayedRestartTime);
-                    foreach (ProcessInfo info in delayedInfos.Where(predicate).ToArray()) {
+                    foreach (ProcessInfo info in delayedInfos.Where(i => (i.StartTryTime > now) || ((now - i.StartTryTime) > _minDelayedRestartTime)).ToArray()) {
                         RestartProcess(info);
                     }
                     EventLog.WriteEntry("Done handling delayed process restarts.", EventLogEntryType.Information);
@@ -331,13 +329,13 @@ namespace Service {
                 // attempt. A clock set backwards makes StartTryTime lie in the future, so that
                 // case never counts as fast.
                 bool exitedFast = (now >= info.StartTryTime) && ((now - info.StartTryTime).TotalMilliseconds < 300.0);
-                // The counter is capped at 2. For example, two fast exits in a row take it from 0
-                // to 2, and the second one triggers the delayed path instead of an immediate
-                // restart.
-                if (exitedFast && (info.ExitedFastCount < 2)) {
+                // The counter is capped at _maxExitFastCount. For example, two fast exits in a row
+                // take it from 0 to 2, and the second one triggers the delayed path instead of an
+                // immediate restart.
+                if (exitedFast && (info.ExitedFastCount < _maxExitFastCount)) {
                     info.ExitedFastCount++;
                 }
-                if (exitedFast && (info.ExitedFastCount == 2)) {
+                if (exitedFast && (info.ExitedFastCount == _maxExitFastCount)) {
                     EventLog.WriteEntry($"Delaying restart of process {info}.", EventLogEntryType.Information);
                     info.NeedDelayedRestart = true;
                     StartRestartCheckTimer();
