@@ -127,7 +127,7 @@ namespace CTE.Views
 
             _getMessage = getMessage;
 
-            Box.Text = message;
+            MessageTextBlock.Text = message;
 
             if (string.IsNullOrEmpty(buttonText))
             {
@@ -236,7 +236,7 @@ namespace CTE.Views
 
         private void RefreshMessageTimer_Tick(object sender, EventArgs e)
         {
-            Box.Text = _getMessage();
+            MessageTextBlock.Text = _getMessage();
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
