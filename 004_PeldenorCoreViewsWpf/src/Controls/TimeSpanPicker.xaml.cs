@@ -44,10 +44,10 @@ namespace Peldenor.Core.Views.Wpf.Controls
         {
             InitializeComponent();
 
-            DataContextChanged += TimePicker_DataContextChanged;
+            DataContextChanged += TimeSpanPicker_DataContextChanged;
         }
 
-        void TimePicker_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        void TimeSpanPicker_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             FormatValue();
         }
@@ -74,8 +74,8 @@ namespace Peldenor.Core.Views.Wpf.Controls
         {
             bool valid = false;
             string text = Box.Text.Trim();
-            int value = 0;
             int hours = 0;
+            int minutes = 0;
 
             // Handle hours value as single, double hour value
             if(text.Contains('.'))
@@ -88,11 +88,9 @@ namespace Peldenor.Core.Views.Wpf.Controls
 
                 if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out hourValue))
                 {
-                    // In this branch value holds the hours and hours holds the minutes, matching
-                    // the order given to the TimeSpan constructor.
-                    value = (int)hourValue;
+                    hours = (int)hourValue;
                     // The fraction is cut, not rounded: "1.99" gives 1 h 59 min.
-                    hours = (int)((hourValue - value) * 60);
+                    minutes = (int)((hourValue - hours) * 60);
 
                     valid = true;
                 }
@@ -113,7 +111,7 @@ namespace Peldenor.Core.Views.Wpf.Controls
                     string mm = hourPart.ReplaceAll(string.Empty,
                         StringComparison.CurrentCultureIgnoreCase, " ", "m");
 
-                    if (Int32.TryParse(mm, out hours) && hours >= 0 && hours < 60)
+                    if (Int32.TryParse(mm, out minutes) && minutes >= 0 && minutes < 60)
                     {
                         valid = true;
                     }
@@ -123,7 +121,7 @@ namespace Peldenor.Core.Views.Wpf.Controls
                     hourPart = hourPart.Trim();
 
                     // Handle hours value as int
-                    if (Int32.TryParse(hourPart, out value) && value >= 0 && value <= 24)
+                    if (Int32.TryParse(hourPart, out hours) && hours >= 0 && hours <= 24)
                     {
                         if (parts.Length == 1)
                         {
@@ -136,7 +134,7 @@ namespace Peldenor.Core.Views.Wpf.Controls
                             string mm = parts[1].ReplaceAll(string.Empty,
                                 StringComparison.CurrentCultureIgnoreCase, " ", "m");
 
-                            if (Int32.TryParse(mm, out hours) && hours >= 0 && hours < 60)
+                            if (Int32.TryParse(mm, out minutes) && minutes >= 0 && minutes < 60)
                             {
                                 valid = true;
                             }
@@ -148,7 +146,7 @@ namespace Peldenor.Core.Views.Wpf.Controls
             if (valid)
             {
                 // Capped at 24 hours: "24:30" becomes 24:00.
-                TimeSpan span = new TimeSpan(value, hours, 0).Min(TimeSpan.FromHours(24));
+                TimeSpan span = new TimeSpan(hours, minutes, 0).Min(TimeSpan.FromHours(24));
 
                 // Update the value.
                 if (Value != span)
