@@ -54,8 +54,8 @@ namespace Peldenor.Core.ViewModels
         [Conditional("DEBUG")]
         private static void AssertValidCloseResultParameter(object closeResult)
         {
-            bool tmp;
-            if (closeResult != null && !bool.TryParse(closeResult.ToString(), out tmp))
+            bool parsedResult;
+            if (closeResult != null && !bool.TryParse(closeResult.ToString(), out parsedResult))
                 throw new ArgumentException(string.Format(System.Globalization.CultureInfo.CurrentCulture, "Parameter is of type {0} and should be true, false, or null.", closeResult.GetType().FullName));
         }
 
@@ -253,7 +253,7 @@ namespace Peldenor.Core.ViewModels
                 // set, which it now is.
                 base.RaiseEvent(Closed, EventArgs.Empty);
 
-                ((IDisposable)this).Dispose();
+                Dispose();
             }
         }
         

@@ -613,8 +613,7 @@ namespace Peldenor.Core.Views.Wpf
                         break;
                     }
                 }
-                DependencyObject parent = VisualTreeHelper.GetParent(obj);
-                obj = parent;
+                obj = VisualTreeHelper.GetParent(obj);
             } while (obj != null);
 
             return result;
@@ -671,8 +670,7 @@ namespace Peldenor.Core.Views.Wpf
                     ScrollViewer scrollViewer = obj as ScrollViewer;
                     if (scrollViewer != null)
                         _scrollViewers.Add(scrollViewer);
-                    DependencyObject parent = VisualTreeHelper.GetParent(obj);
-                    obj = parent;
+                    obj = VisualTreeHelper.GetParent(obj);
                 } while (obj != null);
             }
         }
