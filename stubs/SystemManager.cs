@@ -1,5 +1,5 @@
 // Stand-in for Peldenor.Core.Runtime.SystemManager, the Windows session and process API (session
-// state and user, starting a program in a user's session, logging off) that 002_Service and CTM's
+// state and user, starting a program in a user's session, logging off) that Service.exe and CTM's
 // App call. Here the only session is the current one with the current user, programs start
 // through Process.Start, and LogOff only writes a line to the program's log (Tracer).
 using System;
