@@ -36,7 +36,7 @@ namespace CTE.Views
             {
                 // Invoke blocks the caller until the close has finished. The unlocked check is
                 // only a shortcut; the check repeated under the lock decides.
-                Application.Current.Dispatcher.Invoke((Action)(() => 
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     lock (_windowLock)
                     {
@@ -49,7 +49,7 @@ namespace CTE.Views
                             _window = null;
                         }
                     }
-                }));
+                });
             }
         }
 
