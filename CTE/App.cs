@@ -855,36 +855,36 @@ namespace CTE
 			if (range != null)
 			{
 				TimeSpan left = range.AllowedTime;
-				string line2;
-				string line3 = null;
+				string timeLeftText;
+				string logoffTimeLine = null;
 				if (left == TimeSpan.Zero)
 				{
-					line3 = "\nLogoff time: Now";
-					line2 = "None";
+					logoffTimeLine = "\nLogoff time: Now";
+					timeLeftText = "None";
 				}
 				else if (left < TimeSpan.FromMinutes(1))
 				{
-					line3 = "\nLogoff time: " + range.EndTime.ToString("t");
-					line2 = "Less than 1 minute";
+					logoffTimeLine = "\nLogoff time: " + range.EndTime.ToString("t");
+					timeLeftText = "Less than 1 minute";
 				}
 				else if (left >= TimeSpan.FromHours(24))
 				{
 					// At 24 hours or more no logoff time is shown, only "24+h".
-					line3 = string.Empty;
-					line2 = "24+h";
+					logoffTimeLine = string.Empty;
+					timeLeftText = "24+h";
 				}
 				else
 				{
-					line3 = "\nLogoff time: " + range.EndTime.ToString("t");
+					logoffTimeLine = "\nLogoff time: " + range.EndTime.ToString("t");
 					// Zero parts are dropped: 1 hour 0 minutes shows "1h", 0 hours 45 minutes
 					// shows "45m", and 2 hours 5 minutes shows "2h 5m".
-					line2 = string.Format("{0} {1}",
+					timeLeftText = string.Format("{0} {1}",
 						left.Hours == 0 ? string.Empty : left.Hours + "h",
 						left.Minutes == 0 ? string.Empty : left.Minutes + "m")
 						.Trim();
 				}
 
-				_notifyIcon.Text = string.Format("{0}{1}\nTime left: {2}", AppShortName, line3, line2);
+				_notifyIcon.Text = string.Format("{0}{1}\nTime left: {2}", AppShortName, logoffTimeLine, timeLeftText);
 			}
 		}
 
